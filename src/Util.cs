@@ -1,0 +1,34 @@
+using System.Reflection;
+
+namespace CustomTroop
+{
+    internal class Util
+    {
+        /// <summary>
+        /// Covers instance and static members of any visibility so private game fields can be
+        /// reached.
+        /// </summary>
+        private const BindingFlags bindFlags = BindingFlags.Instance
+                                   | BindingFlags.Static
+                                   | BindingFlags.Public
+                                   | BindingFlags.NonPublic;
+
+        /// <summary>
+        /// Looks up on typeof(T), the static type, so members declared only on a subclass are not
+        /// found; instance is unused.
+        /// </summary>
+        internal static PropertyInfo GetInstanceProperty<T>(T instance, string propertyName)
+        {
+            var PropertyInfo = typeof(T).GetProperty(propertyName, bindFlags);
+
+            return PropertyInfo;
+        }
+
+        internal static FieldInfo GetInstanceField<T>(T instance, string fieldName)
+        {
+            var FieldInfo = typeof(T).GetField(fieldName, bindFlags);
+
+            return FieldInfo;
+        }
+    }
+}
