@@ -20,7 +20,7 @@ using TaleWorlds.Localization;
 using TaleWorlds.MountAndBlade;
 using TaleWorlds.ObjectSystem;
 
-using static CustomTroop.CustomClass;
+using CustomTroop.CustomClass;
 
 namespace CustomTroop
 {

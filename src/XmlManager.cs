@@ -36,24 +36,24 @@ namespace CustomTroop
         {
             troopFilePath = FormXmlPath("custom_troop.xml");
             campaignTroopBackupFolderPath = FormXmlPath("");
-            campaignTroopBackupFolderPath = Path.Combine(campaignTroopBackupFolderPath, "CampaignSave\\");
+            campaignTroopBackupFolderPath = Path.Combine(campaignTroopBackupFolderPath, "CampaignSave" + Path.DirectorySeparatorChar);
             CreateFolderIfNeeded();
         }
 
         /// <summary>
         /// Rebuilds the path up to the first folder named CustomTroop, then appends ModuleData; if
-        /// no such folder exists the whole assembly path plus a trailing backslash is returned.
+        /// no such folder exists the whole assembly path plus a trailing separator is returned.
         /// </summary>
         private string FormXmlPath(string xmlName)
         {
-            string[] splitStringList = Assembly.GetExecutingAssembly().Location.Split('\\');
+            string[] splitStringList = Assembly.GetExecutingAssembly().Location.Split(Path.DirectorySeparatorChar);
             var path = "";
             foreach (var stringPiece in splitStringList)
             {
-                path = path + stringPiece + "\\";
+                path = path + stringPiece + Path.DirectorySeparatorChar;
                 if (stringPiece.Equals("CustomTroop"))
                 {
-                    path = path + "ModuleData\\"+ xmlName;
+                    path = path + "ModuleData" + Path.DirectorySeparatorChar + xmlName;
                     
                     return path;
                 }
