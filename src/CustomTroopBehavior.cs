@@ -840,9 +840,7 @@ namespace CustomTroop
             if (unit == null)
             {
                 List<CharacterObject> basicList = new List<CharacterObject>();
-                // This list is built again and only checks IsBasicTroop. Elite basic troops that
-                // were counted in "All x N" are not part of this batch.
-                List<TroopRosterElement> tlist = PartyBase.MainParty.MemberRoster.GetTroopRoster().Where(x => x.Character != null && x.Character.IsBasicTroop).ToList();
+                List<TroopRosterElement> tlist = PartyBase.MainParty.MemberRoster.GetTroopRoster().Where(x => x.Character != null && !x.Character.StringId.Contains("custom_") && (x.Character.IsBasicTroop || IsEliteBasicTroop(x.Character))).ToList();
                 foreach (var character in tlist)
                 {
                     // Characters are copied into their own list first, because TransferUnit
