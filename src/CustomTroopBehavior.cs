@@ -1615,10 +1615,11 @@ namespace CustomTroop
 
         private int GetTrainingMethodTier()
         {
-            // trainingDuration is in hours but is compared with the config values in days. For
-            // example a 3 day Short (72h) is already above TrainTimeLong = 10 and gets tier 3.
-            if (trainingDuration >= SubModule.Config.TrainTimeLong) return 3;
-            else if (trainingDuration >= SubModule.Config.TrainTimeMedium) return 2;
+            // trainingDuration is in hours and the config values are in days, so the days are
+            // compared in hours. For example a 3 day Short (72h) is below a 7 day Medium and gets
+            // tier 1.
+            if (trainingDuration >= SubModule.Config.TrainTimeLong * 24) return 3;
+            else if (trainingDuration >= SubModule.Config.TrainTimeMedium * 24) return 2;
             else return 1;
         }
 
