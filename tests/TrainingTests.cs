@@ -21,9 +21,9 @@ public class TrainingTests
     public void ThePlayerTrainsInTheWaitMenuAndTheSkillsAreSaved()
     {
         using var game = Train("Recruit T1", "Player", "Short: 3 Days");
-        Assert.Contains("== Training Unit\nProgress: 0% of 72 hours\n  1. Stop Training", game.Screen);
+        Assert.Contains("== Training Unit\nProgress: 0%\n  1. Stop Training", game.Screen);
         game.Type("wait 36");
-        Assert.Contains("Progress: 50% of 72 hours", game.Screen);
+        Assert.Contains("Progress: 50%", game.Screen);
         string report = game.Type("wait 36");
         Assert.Contains("Skill Learned From Trainer For 3 Day(s)\nOne Handed: 20 -> 23 ( +3 )\nTwo Handed: 0 -> 0 ( +0 )\n", report);
         Assert.StartsWith("== Custom Troop Menu", game.Screen);

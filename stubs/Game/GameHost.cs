@@ -244,8 +244,8 @@ public sealed class GameHost(string gameRoot, TextWriter output)
     }
 
     /// <summary>
-    /// Each hour: the wait menu's tick and, once its progress reaches 1, its consequence; then the
-    /// hourly campaign event.
+    /// Each hour: the wait menu's tick while its condition holds and, once its progress reaches 1,
+    /// its consequence; then the hourly campaign event.
     /// </summary>
     private void Wait(int hours)
     {
@@ -253,9 +253,9 @@ public sealed class GameHost(string gameRoot, TextWriter output)
         {
             Campaign.Current.Hours += 1;
             GameMenu menu = Campaign.Current.CurrentMenu;
-            if (menu.Tick != null)
+            var args = new MenuCallbackArgs(menu);
+            if (menu.Tick != null && menu.WaitCondition?.Invoke(args) != false)
             {
-                var args = new MenuCallbackArgs(menu);
                 menu.Tick(args, new CampaignTime(1));
                 if (menu.Progress >= 1f) menu.WaitConsequence?.Invoke(args);
             }
@@ -345,9 +345,9 @@ public sealed class GameHost(string gameRoot, TextWriter output)
         }
         GameMenu menu = Campaign.Current.CurrentMenu;
         output.WriteLine("== " + new TextObject(menu.Text));
-        if (menu.Tick != null)
+        if (menu.Type == GameMenu.MenuAndOptionType.WaitMenuShowOnlyProgressOption)
         {
-            output.WriteLine($"Progress: {(int)(Math.Min(1f, menu.Progress) * 100)}% of {menu.TargetHours} hours");
+            output.WriteLine($"Progress: {(int)(Math.Min(1f, menu.Progress) * 100)}%");
         }
         List<GameMenuOption> options = ShownOptions(menu);
         for (int i = 0; i < options.Count; i++)

@@ -139,15 +139,8 @@ namespace TaleWorlds.Core
     public class BodyProperties
     {
         internal string Key;
-        internal float Age, Weight, Build;
 
-        internal static BodyProperties Read(XElement node) => new BodyProperties
-        {
-            Key = node?.Attribute("key")?.Value,
-            Age = (float?)node?.Attribute("age") ?? 0f,
-            Weight = (float?)node?.Attribute("weight") ?? 0f,
-            Build = (float?)node?.Attribute("build") ?? 0f
-        };
+        internal static BodyProperties Read(XElement node) => new BodyProperties { Key = node?.Attribute("key")?.Value };
     }
 
     public class MBBodyProperty : MBObjectBase

@@ -56,7 +56,7 @@ namespace TaleWorlds.CampaignSystem.GameMenus
         internal GameMenuOption.OnConditionDelegate WaitCondition;
         internal GameMenuOption.OnConsequenceDelegate WaitConsequence;
         internal MenuAndOptionType Type;
-        internal float TargetHours, Progress;
+        internal float Progress;
 
         internal GameMenu(string id, string text, OnInitDelegate init)
         {
@@ -65,11 +65,7 @@ namespace TaleWorlds.CampaignSystem.GameMenus
             Init = init;
         }
 
-        public void SetTargetedWaitingTimeAndInitialProgress(float targetedWaitingTime, float initialProgress)
-        {
-            TargetHours = targetedWaitingTime;
-            Progress = initialProgress;
-        }
+        public void SetTargetedWaitingTimeAndInitialProgress(float targetedWaitingTime, float initialProgress) => Progress = initialProgress;
 
         public void SetProgressOfWaitingInMenu(float progress) => Progress = progress;
 

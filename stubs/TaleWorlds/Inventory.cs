@@ -31,7 +31,6 @@ namespace TaleWorlds.CampaignSystem.Inventory
         internal void CloseInventoryPresentation()
         {
             _doneLogicExtrasDelegate?.Invoke();
-            _inventoryLogic = null;
             _doneLogicExtrasDelegate = null;
             _currentMode = InventoryMode.Default;
             Game.Current.GameStateManager.PopState();

@@ -25,8 +25,6 @@ namespace TaleWorlds.Localization
 
         public TextObject SetTextVariable(string tag, int variable) => Set(tag, variable);
 
-        public TextObject SetTextVariable(string tag, float variable) => Set(tag, variable);
-
         private TextObject Set(string tag, object variable)
         {
             _attributes[tag] = variable;
