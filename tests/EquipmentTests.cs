@@ -8,13 +8,6 @@ namespace Tests;
 
 public class EquipmentTests
 {
-    private static TestGame SelectRecruit(string campaignId = "test", object config = null)
-    {
-        var game = new TestGame(campaignId, config);
-        game.Go("Manage Custom Troop", "Select Unit", "Recruit T1");
-        return game;
-    }
-
     private static string[] Items(Equipment equipment) => Enumerable.Range(0, 12).Select(i => equipment[i].Item?.StringId).ToArray();
 
     private static int BattleSets(TestGame game) =>
@@ -23,7 +16,7 @@ public class EquipmentTests
     [Fact]
     public void SelectEquipmentSetShowsTheSetAndPlusAddsACloneOfTheFirstPair()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Go("Select Equipment Set", "0");
         Assert.Contains("Equipment Set: 0\nItem0 : Wooden Club\nBody : Linen Tunic\nLeg : Wrapped Shoes\n", game.Screen);
         game.Go("Select Equipment Set", "+");
@@ -39,7 +32,7 @@ public class EquipmentTests
     [Fact]
     public void ManageEquipmentEditsTheChosenSetAndGivesThePlayerBackTheirOwn()
     {
-        using var game = SelectRecruit("equip");
+        using var game = TestGame.WithUnit("Recruit T1", "equip");
         game.Go("Change Gender", "Select Equipment Set", "+", "Select Equipment Set", "1");
         Hero player = Hero.MainHero;
         SkillObject oneHanded = Skills.All.First(s => s.StringId == "OneHanded");
@@ -72,7 +65,7 @@ public class EquipmentTests
     [Fact]
     public void DeleteEquipmentSetRemovesTheChosenPairAndTheLaterOnesMoveDown()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Go("Select Equipment Set", "+", "Select Equipment Set", "+", "Select Equipment Set", "2", "Manage Equipment");
         game.Type("equip Item0 2", "done");
         game.Go("Select Equipment Set", "1", "Delete Equipment Set");
@@ -87,7 +80,7 @@ public class EquipmentTests
     [Fact]
     public void SetZeroCannotBeDeletedAndNoSetCannotBeManaged()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         Assert.Contains("Please select equipment set to take action", game.Choose("Manage Equipment"));
         Assert.Null(TaleWorlds.Core.Game.Current.GameStateManager.ActiveState);
         game.Go("Select Equipment Set", "0");
@@ -98,7 +91,7 @@ public class EquipmentTests
     [Fact]
     public void TheItemPoolSettingsShapeTheNextEquipmentScreen()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Go("Select Equipment Set", "0", "Manage Equipment");
         Assert.DoesNotContain("Steel Sword", game.Screen);
         game.Type("done");

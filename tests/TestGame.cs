@@ -104,6 +104,16 @@ public sealed class TestGame : IDisposable
     /// </summary>
     public string Go(params string[] titles) => string.Concat(titles.Select(Choose));
 
+    /// <summary>
+    /// A new game in the Custom Troop Menu with this unit selected.
+    /// </summary>
+    public static TestGame WithUnit(string unitTitle, string campaignId = "test", object config = null)
+    {
+        var game = new TestGame(campaignId, config);
+        game.Go("Manage Custom Troop", "Select Unit", unitTitle);
+        return game;
+    }
+
     public static CharacterObject Unit(string id) => MBObjectManager.Instance.GetObject<CharacterObject>(id);
 
     public XElement Node(string file, string id) =>

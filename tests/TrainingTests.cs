@@ -12,8 +12,8 @@ public class TrainingTests
 
     private static TestGame Train(string unitTitle, string trainer, string method, string campaignId = "test", object config = null)
     {
-        var game = new TestGame(campaignId, config ?? new { trainTimeShort = 3, trainTimeMedium = 7, trainTimeLong = 14 });
-        game.Go("Manage Custom Troop", "Select Unit", unitTitle, "Train Unit", trainer, method);
+        var game = TestGame.WithUnit(unitTitle, campaignId, config ?? new { trainTimeShort = 3, trainTimeMedium = 7, trainTimeLong = 14 });
+        game.Go("Train Unit", trainer, method);
         return game;
     }
 

@@ -6,13 +6,6 @@ namespace Tests;
 
 public class UnitTests
 {
-    private static TestGame SelectRecruit(string campaignId = "test")
-    {
-        var game = new TestGame(campaignId);
-        game.Go("Manage Custom Troop", "Select Unit", "Recruit T1");
-        return game;
-    }
-
     [Fact]
     public void SelectUnitListsTheUnitsByTierAndShowsTheChosenOne()
     {
@@ -29,7 +22,7 @@ public class UnitTests
     [Fact]
     public void RenameUnit()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Choose("Rename Unit");
         game.Type("Levy");
         Assert.Equal("Levy", TestGame.Unit("custom_recruit").Name.ToString());
@@ -39,7 +32,7 @@ public class UnitTests
     [Fact]
     public void ChangeFaceOfTheSelectedUnitOrOfAll()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Go("Change Face", "Selected Unit", "Sturgia");
         Assert.Equal("fighter_sturgia", TestGame.Unit("custom_recruit").BodyPropertyRange.StringId);
         Assert.Equal("fighter_custom", TestGame.Unit("custom_archer").BodyPropertyRange.StringId);
@@ -55,7 +48,7 @@ public class UnitTests
     [Fact]
     public void ChangeGenderTogglesIt()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Choose("Change Gender");
         Assert.True(TestGame.Unit("custom_recruit").IsFemale);
         Assert.Contains("Gender: F", game.Screen);
@@ -68,7 +61,7 @@ public class UnitTests
     [Fact]
     public void ChangeGroupOffersTheFirstFourClasses()
     {
-        using var game = SelectRecruit();
+        using var game = TestGame.WithUnit("Recruit T1");
         game.Choose("Change Group");
         Assert.Contains("  4. HorseArcher\n  (a number", game.Screen);
         game.Choose("HorseArcher");
@@ -82,7 +75,7 @@ public class UnitTests
     [Fact]
     public void ASavedCampaignReplaysItsTroopFileAfterARestartAndANewOneDoesNot()
     {
-        using var game = SelectRecruit("kept");
+        using var game = TestGame.WithUnit("Recruit T1", "kept");
         game.Choose("Rename Unit");
         game.Type("Levy");
         game.Go("Change Face", "Selected Unit", "Khuzait");

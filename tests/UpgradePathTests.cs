@@ -10,8 +10,8 @@ public class UpgradePathTests
 {
     private static TestGame AddRoyalGuardAbove(string parentTitle, string campaignId = "test")
     {
-        var game = new TestGame(campaignId);
-        game.Go("Manage Custom Troop", "Select Unit", parentTitle, "Add Upgrade Path");
+        var game = TestGame.WithUnit(parentTitle, campaignId);
+        game.Choose("Add Upgrade Path");
         game.Type("Royal Guard");
         return game;
     }
@@ -83,8 +83,7 @@ public class UpgradePathTests
     [Fact]
     public void ACoreUnitCannotBeRemoved()
     {
-        using var game = new TestGame();
-        game.Go("Manage Custom Troop", "Select Unit", "Knight T6");
+        using var game = TestGame.WithUnit("Knight T6");
         Assert.Contains("Add Upgrade Path", game.Screen);
         Assert.DoesNotContain("Remove Troop", game.Screen);
     }
