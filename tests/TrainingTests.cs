@@ -65,7 +65,7 @@ public class TrainingTests
         game.Restart();
         ira = Clan.PlayerClan.Companions[0];
         Assert.Equal((false, Hero.CharacterStates.Disabled), (PartyBase.MainParty.MemberRoster.Contains(ira.CharacterObject), ira.HeroState));
-        game.Go("Manage Custom Troop", "Select Unit", "Recruit T1");
+        game.Go("Select Unit", "Recruit T1");
         Assert.Contains("Training slot is used. Time left: 5", game.Choose("Train Unit"));
         Assert.DoesNotContain("Ira is back", game.Type("wait 137"));
         Assert.Contains("The training is done. Ira is back", game.Type("wait 1"));

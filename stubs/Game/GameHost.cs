@@ -77,7 +77,11 @@ public sealed class GameHost(string gameRoot, TextWriter output)
             Load(save);
         }
         CampaignEvents.OnSessionLaunchedEvent.Invoke(_starter);
-        GameMenu.SwitchToMenu("town_keep");
+        // A new game starts in the keep; a saved one goes back to the menus it was saved in.
+        foreach (JsonNode menu in save?["menus"]?.AsArray() ?? new JsonArray("town_keep"))
+        {
+            GameMenu.SwitchToMenu((string)menu);
+        }
         Show();
     }
 
@@ -284,6 +288,7 @@ public sealed class GameHost(string gameRoot, TextWriter output)
             ["influence"] = Clan.PlayerClan.Influence,
             ["gold"] = Hero.MainHero.Gold,
             ["roster"] = roster,
+            ["menus"] = new JsonArray(Campaign.Current.MenuHistory.Reverse().Append(Campaign.Current.CurrentMenu.Id).Select(id => (JsonNode)id).ToArray()),
             ["heroes"] = heroes,
             ["behaviors"] = behaviors
         };
