@@ -1555,9 +1555,10 @@ namespace CustomTroop
         private void CountHeroTrainingEnd()
         {
 
-            // Hourly check. Once the elapsed hours reach the duration, the trainer is returned to
-            // the party and made active again, and the training is finished.
-            if (isTraining && startTimeOfTraining.ElapsedHoursUntilNow >= trainingDuration)
+            // Hourly check of a companion's training; the player's ends in the wait menu. Once the
+            // elapsed hours reach the duration, the trainer is returned to the party and made
+            // active again, and the training is finished.
+            if (isTraining && trainer != Hero.MainHero && startTimeOfTraining.ElapsedHoursUntilNow >= trainingDuration)
             {
                 string str = "{=custom_troop_menu_trainer_is_back}The training is done. {trainer} is back";
                 TextObject text = new TextObject(str);

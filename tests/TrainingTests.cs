@@ -33,6 +33,21 @@ public class TrainingTests
         Assert.Equal("3", (string)skill.Attribute("value"));
     }
 
+    [Fact]
+    public void ThePlayersTrainingGoesOnAfterASaveAndEndsOnlyInTheWaitMenu()
+    {
+        using var game = Train("Recruit T1", "Player", "Short: 3 Days", "resumed");
+        game.Type("wait 12", "save", "quit");
+        game.Restart();
+        game.Type("wait 59");
+        // The game may fire the hourly event before the wait menu's tick.
+        Campaign.Current.Hours += 1;
+        CampaignEvents.HourlyTickEvent.Invoke();
+        Assert.Contains("One Handed: 20 -> 23 ( +3 )", game.Type("wait 1"));
+        Assert.Equal(1, PartyBase.MainParty.MemberRoster.GetTroopRoster().Single(e => e.Character == Hero.MainHero.CharacterObject).Number);
+        Assert.StartsWith("== Custom Troop Menu", game.Screen);
+    }
+
     [Theory]
     [InlineData("Short: 3 Days", 21)]
     [InlineData("Medium: 7 Days", 22)]
