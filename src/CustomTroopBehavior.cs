@@ -1627,8 +1627,8 @@ namespace CustomTroop
         private void OnTrainingEnd()
         {
             TrainUnit();
-            // ExitToLast leaves the training wait menu when training ends there.
-            GameMenu.ExitToLast();
+            // ExitToLast leaves the training wait menu, where only the player's training ends.
+            if (trainer == Hero.MainHero) GameMenu.ExitToLast();
             SaveChangeToXml();
             isTraining = false;
             trainer = null;
