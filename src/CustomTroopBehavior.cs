@@ -707,7 +707,7 @@ namespace CustomTroop
             List<InquiryElement> list = new List<InquiryElement>();
             // Each id is the name of an MBBodyProperty template looked up in ChangeFace, so every
             // entry here must match a registered template id.
-            string faceInitial = "fighter" + "_";
+            string faceInitial = "fighter_";
             list.Add(new InquiryElement(faceInitial + "custom", "Custom", null));
             list.Add(new InquiryElement(faceInitial + "empire", "Empire", null));
             list.Add(new InquiryElement(faceInitial + "aserai", "Aserai", null));
@@ -952,8 +952,7 @@ namespace CustomTroop
                     cultureList.Add(culture);
                 }
             }
-            bool isElite = cultureList.FirstOrDefault(x => x.EliteBasicTroop == unit) != null ? true : false;
-            return isElite;
+            return cultureList.FirstOrDefault(x => x.EliteBasicTroop == unit) != null;
         }
 
         private void AfterChange()
@@ -1140,7 +1139,6 @@ namespace CustomTroop
         private InventoryLogic newCustomInventoryLogic(bool isManaingEquipment = false)
         {
             ItemRoster itemRoster = new ItemRoster();
-            ItemRoster itemRoster2 = new ItemRoster();
             if (isManaingEquipment)
             {
                 List<ItemObject> itemPool = GetItemPool();
@@ -1797,22 +1795,12 @@ namespace CustomTroop
 
         internal static CharacterObject GetCharacterObject(string unitId)
         {
-            CharacterObject characterObject = MBObjectManager.Instance.GetObject<CharacterObject>(unitId);
-            if (characterObject == null)
-            {
-                characterObject = null;
-            }
-            return characterObject;
+            return MBObjectManager.Instance.GetObject<CharacterObject>(unitId);
         }
 
         internal ItemObject GetItemObject(string itemId)
         {
-            ItemObject itemObject = MBObjectManager.Instance.GetObject<ItemObject>(itemId);
-            if (itemObject == null)
-            {
-                itemObject = null;
-            }
-            return itemObject;
+            return MBObjectManager.Instance.GetObject<ItemObject>(itemId);
         }
         #endregion
 
@@ -1853,7 +1841,7 @@ namespace CustomTroop
         private bool IsIndependentKingdom()
         {
             // Only the kingdom leader qualifies, unless the config turns this check off.
-            bool isIndependent = Clan.PlayerClan.Kingdom?.Leader == Hero.MainHero ? true : false;
+            bool isIndependent = Clan.PlayerClan.Kingdom?.Leader == Hero.MainHero;
             if (SubModule.Config.EnableCustomUnitWithoutKingdom)
             {
                 isIndependent = true;
@@ -1877,7 +1865,7 @@ namespace CustomTroop
         }
         private void RefreshMenu()
         {
-            GameMenu.SwitchToMenu(("custom_troop_menu"));
+            GameMenu.SwitchToMenu("custom_troop_menu");
         }
 
         private void ChangeUnitName(CharacterObject unit, string name)

@@ -19,16 +19,12 @@ namespace CustomTroop
         /// </summary>
         internal static PropertyInfo GetInstanceProperty<T>(T instance, string propertyName)
         {
-            var PropertyInfo = typeof(T).GetProperty(propertyName, bindFlags);
-
-            return PropertyInfo;
+            return typeof(T).GetProperty(propertyName, bindFlags);
         }
 
         internal static FieldInfo GetInstanceField<T>(T instance, string fieldName)
         {
-            var FieldInfo = typeof(T).GetField(fieldName, bindFlags);
-
-            return FieldInfo;
+            return typeof(T).GetField(fieldName, bindFlags);
         }
     }
 }

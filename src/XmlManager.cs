@@ -349,16 +349,13 @@ namespace CustomTroop
             {
                 if (npcCharacter.Attribute("id").Value.Equals(unitId))
                 {
-                    // Constant helper: "M" writes false, any other value writes true.
-                    const bool isFemale = false;
-                    
                     if (npcCharacter.Attribute("is_female") == null)
                     {
                         npcCharacter.Add(new XAttribute("is_female", "false"));
                     }
 
                     // The stored value is the gender being switched to, not the current one.
-                    npcCharacter.Attribute("is_female").Value = currentGender.Equals("M") ? isFemale.ToString().ToLower() : (!isFemale).ToString().ToLower();
+                    npcCharacter.Attribute("is_female").Value = currentGender.Equals("M") ? "false" : "true";
 
                     doc.Save(campaignTroopFilePath);
                 }
@@ -380,7 +377,7 @@ namespace CustomTroop
                         npcCharacter.Add(new XAttribute("is_female", "false"));
                     }
                     // Anything other than the exact text "false" counts as female.
-                    return npcCharacter.Attribute("is_female").Value.Equals("false") ? false : true;
+                    return !npcCharacter.Attribute("is_female").Value.Equals("false");
                 }
             }
 
