@@ -1151,19 +1151,19 @@ namespace CustomTroop
             }
 
             InventoryLogic inventoryLogic = new InventoryLogic(null);
-            CharacterObject characterObject_Hero = Hero.MainHero.CharacterObject;
+            CharacterObject playerCharacter = Hero.MainHero.CharacterObject;
             MobileParty mainParty = MobileParty.MainParty;
             CustomMarketData marketData = new CustomMarketData();
             InventoryManager.InventoryCategoryType inventoryCategoryType = InventoryManager.InventoryCategoryType.None;
             TextObject leftRosterName = new TextObject(selectedUnit.Name?.ToString() + " : " + selectedUnit.DefaultFormationClass.ToString());
-            inventoryLogic.Initialize(itemRoster, mainParty, true, true, characterObject_Hero, inventoryCategoryType, marketData, false, leftRosterName, null, null);
-            var prop = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_currentMode");
-            prop.SetValue(InventoryManager.Instance, InventoryMode.Trade);
-            var prop2 = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_inventoryLogic");
-            prop2.SetValue(InventoryManager.Instance, inventoryLogic);
-            var prop3 = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_doneLogicExtrasDelegate");
+            inventoryLogic.Initialize(itemRoster, mainParty, true, true, playerCharacter, inventoryCategoryType, marketData, false, leftRosterName, null, null);
+            var modeField = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_currentMode");
+            modeField.SetValue(InventoryManager.Instance, InventoryMode.Trade);
+            var logicField = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_inventoryLogic");
+            logicField.SetValue(InventoryManager.Instance, inventoryLogic);
+            var doneLogicField = Util.GetInstanceField<InventoryManager>(InventoryManager.Instance, "_doneLogicExtrasDelegate");
             InventoryManager.DoneLogicExtrasDelegate handler = InventoryDoneLogic;
-            prop3.SetValue(InventoryManager.Instance, handler);
+            doneLogicField.SetValue(InventoryManager.Instance, handler);
             return inventoryLogic;
         }
 
@@ -1231,8 +1231,8 @@ namespace CustomTroop
 
         private object GetPartyInitialEquipment(InventoryLogic inventoryLogic)
         {
-            FieldInfo fieldInfo2 = Util.GetInstanceField<InventoryLogic>(inventoryLogic, "_partyInitialEquipment");
-            return fieldInfo2.GetValue(inventoryLogic);
+            FieldInfo fieldInfo = Util.GetInstanceField<InventoryLogic>(inventoryLogic, "_partyInitialEquipment");
+            return fieldInfo.GetValue(inventoryLogic);
         }
 
         private void ResetPlayerEquipment(InventoryLogic inventoryLogic)
@@ -1456,10 +1456,10 @@ namespace CustomTroop
         {
             MBEquipmentRoster newRoster = new MBEquipmentRoster();
             var value = new MBList<Equipment>(equipments);
-            FieldInfo fieldInfo = Util.GetInstanceField<MBEquipmentRoster>(newRoster, "_equipments");
-            fieldInfo.SetValue(newRoster, value);
-            FieldInfo fieldInfo2 = Util.GetInstanceField<BasicCharacterObject>(unit, "_equipmentRoster");
-            fieldInfo2.SetValue(unit, newRoster);
+            FieldInfo equipmentsField = Util.GetInstanceField<MBEquipmentRoster>(newRoster, "_equipments");
+            equipmentsField.SetValue(newRoster, value);
+            FieldInfo rosterField = Util.GetInstanceField<BasicCharacterObject>(unit, "_equipmentRoster");
+            rosterField.SetValue(unit, newRoster);
             unit.InitializeEquipmentsOnLoad(unit);
         }
 
@@ -1480,7 +1480,7 @@ namespace CustomTroop
         private List<InquiryElement> GetTrainingMethod()
         {
             List<InquiryElement> list = new List<InquiryElement>();
-            int dpd = 24;
+            int hoursPerDay = 24;
             float trainTimeShort = SubModule.Config.TrainTimeShort;
             float trainTimeMedium = SubModule.Config.TrainTimeMedium;
             float trainTimeLong = SubModule.Config.TrainTimeLong;
@@ -1490,9 +1490,9 @@ namespace CustomTroop
             TextObject days = new TextObject("{=custom_troop_training_method_days}Days");
             // The config values are in days; the Identifier holds hours (days × 24), which is what
             // trainingDuration expects.
-            list.Add(new InquiryElement(trainTimeShort * dpd, Short + ": " + trainTimeShort.ToString() + " " + days, null));
-            list.Add(new InquiryElement(trainTimeMedium * dpd, Medium + ": " + trainTimeMedium.ToString() + " " + days, null));
-            list.Add(new InquiryElement(trainTimeLong * dpd, Long + ": " + trainTimeLong.ToString() + " " + days, null));
+            list.Add(new InquiryElement(trainTimeShort * hoursPerDay, Short + ": " + trainTimeShort.ToString() + " " + days, null));
+            list.Add(new InquiryElement(trainTimeMedium * hoursPerDay, Medium + ": " + trainTimeMedium.ToString() + " " + days, null));
+            list.Add(new InquiryElement(trainTimeLong * hoursPerDay, Long + ": " + trainTimeLong.ToString() + " " + days, null));
             return list;
         }
 
@@ -1637,8 +1637,8 @@ namespace CustomTroop
         {
             // The unit's skills are in a private field. They are written directly, so the new
             // values replace the defaults.
-            var prop = Util.GetInstanceField<CharacterObject>(unit, "DefaultCharacterSkills");
-            MBCharacterSkills skills = (MBCharacterSkills)prop.GetValue(unit);
+            var skillsField = Util.GetInstanceField<CharacterObject>(unit, "DefaultCharacterSkills");
+            MBCharacterSkills skills = (MBCharacterSkills)skillsField.GetValue(unit);
             skills.Skills.SetPropertyValue(skill, value);
         }
 
@@ -1675,8 +1675,8 @@ namespace CustomTroop
             // A new tier is always 5 levels above its parent. Every skill the parent has above 0
             // is copied with +50.
             newU.Level = selectedUnit.Level + 5;
-            var sk = Util.GetInstanceField<CharacterObject>(newU, "CharacterSkills");
-            sk.SetValue(newU, new MBCharacterSkills());
+            var skillsField = Util.GetInstanceField<CharacterObject>(newU, "CharacterSkills");
+            skillsField.SetValue(newU, new MBCharacterSkills());
             foreach (var s in Skills.All.ToList())
             {
                 if (selectedUnit.GetSkillValue(s) > 0) SetSkillValue(newU, s, selectedUnit.GetSkillValue(s) + 50);

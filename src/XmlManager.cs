@@ -341,7 +341,7 @@ namespace CustomTroop
         }
 
 
-        internal void ChangeUnitGender(XDocument doc, string unitId, string currentGender)
+        internal void ChangeUnitGender(XDocument doc, string unitId, string newGender)
         {
             XElement npcCharacterParent = doc.Element("NPCCharacters");
 
@@ -354,8 +354,7 @@ namespace CustomTroop
                         npcCharacter.Add(new XAttribute("is_female", "false"));
                     }
 
-                    // The stored value is the gender being switched to, not the current one.
-                    npcCharacter.Attribute("is_female").Value = currentGender.Equals("M") ? "false" : "true";
+                    npcCharacter.Attribute("is_female").Value = newGender.Equals("M") ? "false" : "true";
 
                     doc.Save(campaignTroopFilePath);
                 }
