@@ -989,8 +989,7 @@ namespace CustomTroop
                     }
                     if (eq != null)
                     {
-                        // 12 slots, matching the slot names in XmlManager.equipmentSlot.
-                        for (int i = 0; i < 12; i++)
+                        for (int i = 0; i < XmlManager.equipmentSlot.Length; i++)
                         {
                             if (eq[i].Item != null)
                             {
@@ -1322,7 +1321,7 @@ namespace CustomTroop
                 {
                     isCivilan = true;
                 }
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < XmlManager.equipmentSlot.Length; i++)
                 {
                     if (eq[i].Item != null)
                     {
@@ -1788,7 +1787,7 @@ namespace CustomTroop
         internal static List<EquipmentElement> GetTroopEquipment(Equipment equipment)
         {
             List<EquipmentElement> list = new List<EquipmentElement>();
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < XmlManager.equipmentSlot.Length; i++)
                 list.Add(equipment[i]);
             return list;
         }

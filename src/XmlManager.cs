@@ -218,9 +218,9 @@ namespace CustomTroop
                         equipments.Add(new XElement("EquipmentRoster", new XAttribute("civilian", civ)));
                         XElement equipmentRoster = equipments.Elements("EquipmentRoster").Last();
 
-                        // 12 matches the length of equipmentSlot; empty slots are skipped, and
-                        // position 4 would be written with an empty slot name.
-                        for (int j = 0; j < 12; j++)
+                        // Empty slots are skipped, and position 4 would be written with an empty
+                        // slot name.
+                        for (int j = 0; j < equipmentSlot.Length; j++)
                         {
                             ItemObject item = troopEquipment[j].Item;
                             if (item != null)
