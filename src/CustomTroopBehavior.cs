@@ -825,7 +825,7 @@ namespace CustomTroop
                 ImageIdentifier i = new ImageIdentifier(CharacterCode.CreateFrom(unit.Character));
                 if (c.IsBasicTroop || IsEliteBasicTroop(c))
                 {
-                    list.Add(new InquiryElement(c, ((c.Name)?.ToString() + " x " + unit.Number.ToString()), i));
+                    list.Add(new InquiryElement(c, c.Name?.ToString() + " x " + unit.Number.ToString(), i));
                     amount += unit.Number;
                 }
             }
@@ -1048,7 +1048,7 @@ namespace CustomTroop
                 ImageIdentifier i = (u == null ? null : new ImageIdentifier(CharacterCode.CreateFrom(u)));
                 if (u != null)
                 {
-                    list.Add(new InquiryElement(u, ((u.Name).ToString() + " T" + u.Tier.ToString()), i));
+                    list.Add(new InquiryElement(u, u.Name.ToString() + " T" + u.Tier.ToString(), i));
                 }
             }
             try
@@ -1086,7 +1086,7 @@ namespace CustomTroop
             }
             else
             {
-                List<ItemObject> list = Items.All.Where(x => (x.Type != ItemObject.ItemTypeEnum.Animal && x.Type != ItemObject.ItemTypeEnum.Banner && x.Type != ItemObject.ItemTypeEnum.Goods && x.Type != ItemObject.ItemTypeEnum.Invalid)).ToList();
+                List<ItemObject> list = Items.All.Where(x => x.Type != ItemObject.ItemTypeEnum.Animal && x.Type != ItemObject.ItemTypeEnum.Banner && x.Type != ItemObject.ItemTypeEnum.Goods && x.Type != ItemObject.ItemTypeEnum.Invalid).ToList();
                 List<ItemObject> nonCraftedList = list.Where(x => !x.IsCraftedByPlayer).ToList();
                 // This list does not use the type filter above, so crafted items of any type are
                 // included.
@@ -1105,7 +1105,7 @@ namespace CustomTroop
             {
                 // Drops items whose tier is above the selected unit's tier. For example a T3 unit
                 // sees items of tier 3 and below.
-                itemPool = itemPool.Where(x => ((int)x.Tier) <= selectedUnit.Tier).ToList();
+                itemPool = itemPool.Where(x => (int)x.Tier <= selectedUnit.Tier).ToList();
             }
             return itemPool;
         }
@@ -1428,8 +1428,8 @@ namespace CustomTroop
 
         private void ChangeUnitEquipment(CharacterObject unit, int slot, ItemObject item, int set, bool isCivilian = false)
         {
-            List<Equipment> eqListC = unit.AllEquipments.Where(x => (x.IsCivilian)).ToList();
-            List<Equipment> eqListB = unit.AllEquipments.Where(x => (!x.IsCivilian)).ToList();
+            List<Equipment> eqListC = unit.AllEquipments.Where(x => x.IsCivilian).ToList();
+            List<Equipment> eqListB = unit.AllEquipments.Where(x => !x.IsCivilian).ToList();
             EquipmentElement eE = item == null ? new EquipmentElement() : new EquipmentElement(item);
             if (isCivilian)
             {
