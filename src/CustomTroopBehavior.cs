@@ -1003,7 +1003,7 @@ namespace CustomTroop
                 unitInfo.SetTextVariable("level", selectedUnit.Level);
                 unitInfo.SetTextVariable("gender", selectedUnit.IsFemale ? "F" : "M");
                 // Group 4 is shown as "Skirmisher"; the other values use the FormationClass name.
-                unitInfo.SetTextVariable("group", (selectedUnit.DefaultFormationGroup == 4) ? "Skirmisher" : ((FormationClass)selectedUnit.DefaultFormationGroup).ToString());
+                unitInfo.SetTextVariable("group", selectedUnit.DefaultFormationGroup == (int)FormationClass.Skirmisher ? "Skirmisher" : ((FormationClass)selectedUnit.DefaultFormationGroup).ToString());
                 unitInfo.SetTextVariable("set", set);
             }
             return unitInfo.ToString();
